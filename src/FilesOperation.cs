@@ -9,7 +9,7 @@ namespace WELRALIX
     /// </summary>
     internal class FilesOperation
     {
-        private object lockHelper = new object();
+        private static object lockHelper = new object();
         /// <summary>
         /// 保存文件
         /// </summary>
@@ -23,8 +23,8 @@ namespace WELRALIX
             try
             {
                 Boolean success = false;
-                // The lock belongs to this instance only, so it guards nothing across the separate
-                // instances Log creates for each write.
+                // The lock is shared by every instance, so the separate instances Log creates for
+                // each write never write at once.
                 lock (lockHelper)
                 {
                     try

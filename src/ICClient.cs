@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using System;
 using System.Collections;
@@ -164,13 +163,13 @@ namespace WELRALIX
             if (mqttClient == null)
             {
                 // MQTTnet初始化
-                mqttClient = new MqttFactory().CreateMqttClient() as MqttClient;
+                mqttClient = new MqttClientFactory().CreateMqttClient() as MqttClient;
                 //设定收到消息事件
-                mqttClient.ApplicationMessageReceived += MqttClient_ApplicationMessageReceived;
+                mqttClient.ApplicationMessageReceivedAsync += e => { MqttClient_ApplicationMessageReceived(mqttClient, e); return Task.CompletedTask; };
                 //设定连接成功事件
-                mqttClient.Connected += MqttClient_Connected;
+                mqttClient.ConnectedAsync += e => { MqttClient_Connected(mqttClient, e); return Task.CompletedTask; };
                 //设定掉线事件
-                mqttClient.Disconnected += MqttClient_Disconnected;
+                mqttClient.DisconnectedAsync += e => { MqttClient_Disconnected(mqttClient, e); return Task.CompletedTask; };
             }
             try
             {
@@ -204,10 +203,7 @@ namespace WELRALIX
                 {
                     // One filter per call with the QoS fixed at construction; the subscription is
                     // sent again on every Connected event.
-                    await mqttClient.SubscribeAsync(new List<TopicFilter>
-                    {
-                        new TopicFilter(SubTopic,this.QoS)
-                    });
+                    await mqttClient.SubscribeAsync(SubTopic, this.QoS);
                 });
             }
             catch (Exception ex)
@@ -256,9 +252,13 @@ namespace WELRALIX
                             .WithPayload(Encoding.UTF8.GetBytes(PublishMsg))
                             .WithQualityOfServiceLevel(QoS)
                             .WithRetainFlag(false);
-                // The publish task is not awaited, so a send failure does not reach this catch,
-                // and PublishCompleted is not raised anywhere here.
-                mqttClient.PublishAsync(options.Build());
+                // The publish task is not awaited, so a send failure does not reach this catch;
+                // PublishCompleted is raised once the task has finished without a fault.
+                mqttClient.PublishAsync(options.Build()).ContinueWith(t =>
+                {
+                    if (PublishCompleted != null)
+                        PublishCompleted();
+                }, TaskContinuationOptions.OnlyOnRanToCompletion);
             }
             catch (Exception ex)
             {

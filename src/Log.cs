@@ -102,8 +102,8 @@ namespace WELRALIX
                 LogPath1 = LogPath1 + DateTime.Now.ToString("yyyyMM") + "\\";
                 String LogFileName = DateTime.Now.ToString("yyyy-MM-dd") + ".log"; //文件名
 
-                // Each write makes a new FilesOperation, so its lock does not serialize writes
-                // from different calls, and lockHelper here is never taken.
+                // Each write makes a new FilesOperation, whose static lock serializes writes from
+                // different calls; lockHelper here is never taken.
                 new FilesOperation().SaveFile(LogPath1, LogFileName, LogStr);
             }
             catch (Exception)
