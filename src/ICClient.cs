@@ -143,8 +143,8 @@ namespace WELRALIX
         {
             try
             {
-                // ConnectMqttServerAsync throws its errors on, so this catch is the point where a
-                // failed start stops and is logged.
+                // ConnectMqttServerAsync throws on the errors raised before the connect starts, so
+                // this catch logs those; a failed connect attempt is logged when its task faults.
                 ConnectMqttServerAsync();
             }
             catch (Exception ex)
@@ -180,7 +180,7 @@ namespace WELRALIX
                     .WithCredentials(client_Options.uid, client_Options.pwd)
                     .WithCleanSession(true);
                 // 启动mqtt客户端
-                mqttClient.ConnectAsync(options.Build());
+                mqttClient.ConnectAsync(options.Build()).ContinueWith(t => Log.GetIns().WriteErrorLog(t.Exception, Log.LogType.Error), TaskContinuationOptions.OnlyOnFaulted);
 
             }
             catch (Exception ex)
@@ -198,13 +198,13 @@ namespace WELRALIX
             try
             {
                 // The subscription runs on a pool thread and is not awaited; an exception thrown
-                // inside it does not reach this catch.
+                // inside it does not reach this catch and is logged when the task faults.
                 Task.Run(async () =>
                 {
                     // One filter per call with the QoS fixed at construction; the subscription is
                     // sent again on every Connected event.
                     await mqttClient.SubscribeAsync(SubTopic, this.QoS);
-                });
+                }).ContinueWith(t => Log.GetIns().WriteErrorLog(t.Exception, Log.LogType.Error), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
