@@ -2,7 +2,6 @@ using MQTTnet;
 using MQTTnet.Protocol;
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -234,7 +233,6 @@ namespace WELRALIX
                 // not queued or retried, and the caller is not told.
                 if (mqttClient == null || !mqttClient.IsConnected)
                 {
-                    lt = new ArrayList();
                     lt.Add($"{client_Options.clientId}MQTT客户端尚未连接！");
                     Log.GetIns().WriteReadmeLog(lt, Log.LogType.CommLog);
                     return;
@@ -242,7 +240,6 @@ namespace WELRALIX
                 // An empty or null topic is rejected here before any message is built.
                 if (string.IsNullOrEmpty(PublishTopic))
                 {
-                    lt = new ArrayList();
                     lt.Add($"{client_Options.clientId}发布主题不能为空！");
                     Log.GetIns().WriteReadmeLog(lt, Log.LogType.CommLog);
                     return;
@@ -370,7 +367,7 @@ namespace WELRALIX
         {
             try
             {
-                var CollectTask = new Task(() =>
+                var reconnectTask = new Task(() =>
                 {
                     // The check runs before the 3 second wait, not after it, so a connection made
                     // during the wait still leads to one more Connect call.
@@ -382,7 +379,7 @@ namespace WELRALIX
                         Connect();
                     }
                 });
-                CollectTask.Start();
+                reconnectTask.Start();
             }
             catch (Exception ex)
             {
