@@ -86,25 +86,25 @@ namespace WELRALIX
         {
             try
             {
-                String LogPath1 = LogPath;
+                String StrLogPath = LogPath;
 
                 // Any value outside the three listed types adds no subfolder, so its file lands
                 // directly in the month folder under the root.
                 switch (logType)
                 {
-                    case LogType.System: LogPath1 += "Log\\System\\"; break;
-                    case LogType.Error: LogPath1 += "Log\\Error\\"; break;
-                    case LogType.CommLog: LogPath1 += "Readme\\CommLog\\"; break;
+                    case LogType.System: StrLogPath += "Log\\System\\"; break;
+                    case LogType.Error: StrLogPath += "Log\\Error\\"; break;
+                    case LogType.CommLog: StrLogPath += "Readme\\CommLog\\"; break;
                 }
 
                 // A folder per month with one file per day; for example, on 2024-03-05 Error
                 // entries go to Log\Error\202403\2024-03-05.log.
-                LogPath1 = LogPath1 + DateTime.Now.ToString("yyyyMM") + "\\";
+                StrLogPath = StrLogPath + DateTime.Now.ToString("yyyyMM") + "\\";
                 String LogFileName = DateTime.Now.ToString("yyyy-MM-dd") + ".log"; //文件名
 
                 // Each write makes a new FilesOperation, whose static lock serializes writes from
                 // different calls; lockHelper here is never taken.
-                new FilesOperation().SaveFile(LogPath1, LogFileName, LogStr);
+                new FilesOperation().SaveFile(StrLogPath, LogFileName, LogStr);
             }
             catch (Exception)
             {
@@ -166,7 +166,7 @@ namespace WELRALIX
                 strBuilder.AppendLine();
                 strBuilder.AppendFormat("{0} Ect：{1} {2}", StrNow, logType, Remark);
                 strBuilder.AppendLine();
-                strBuilder.AppendFormat("{0} {1}", StrNow, ex.Message.ToString());
+                strBuilder.AppendFormat("{0} {1}", StrNow, ex.Message);
                 strBuilder.AppendLine();
                 strBuilder.AppendFormat("{0} {1}", StrNow, ex.Source);
                 strBuilder.AppendLine();
